@@ -1,0 +1,7 @@
+namespace DaxscillaEditor
+{
+    // Placeholder until the Editor issue.
+    public class Daxscilla : ScintillaNET.Scintilla
+    {
+    }
+}
