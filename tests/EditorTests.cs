@@ -1,0 +1,79 @@
+using System.Linq;
+using Microsoft.AnalysisServices.Tabular;
+using Xunit;
+using DaxscillaEditor;
+
+public class EditorTests
+{
+    private static TypingDaxscilla Editor( string text = "" )
+    {
+        var sales = new Table { Name = "Sales" };
+        sales.Columns.Add( new DataColumn { Name = "Amount", DataType = DataType.Decimal } );
+        sales.Measures.Add( new Measure { Name = "Total Sales", Expression = "SUM(Sales[Amount])" } );
+        var model = new Model();
+        model.Tables.Add( sales );
+
+        var editor = new TypingDaxscilla( model, text );
+        editor.Settings.ShowAutoComplete = false;
+        return editor;
+    }
+
+    [Theory]
+    [InlineData( "sum(", "SUM(|" )]
+    [InlineData( "sumx ", "SUMX |" )]
+    [InlineData( "var ", "VAR |" )]
+    public void KeywordsAndFunctionsAreUppercased( string typed, string expected )
+    {
+        Assert.Equal( expected, Editor().Type( typed ).TextWithCaret );
+    }
+
+    [Theory]
+    [InlineData( "sales[amount]", false, "Sales[Amount]|" )]
+    [InlineData( "'sales'[amount]", false, "'Sales'[Amount]|" )]
+    [InlineData( "[total sales]", false, "[Total Sales]|" )]
+    [InlineData( "sales[total sales]", false, "[Total Sales]|" )]
+    [InlineData( "[amount]", true, "Sales[Amount]|" )]
+    public void ObjectNamesTakeTheModelsCasingAndQualifiers( string typed, bool editingSalesMeasure, string expected )
+    {
+        var editor = Editor();
+        editor.Object = editingSalesMeasure ? new DaxObject( editor.Model.Tables.Find( "Sales" ).Measures.First() ) : null;
+
+        Assert.Equal( expected, editor.Type( typed ).TextWithCaret );
+    }
+
+    [Theory]
+    [InlineData( "sumx(sales,sales[amount]*2)", "SUMX(Sales, Sales[Amount] * 2)|" )]
+    [InlineData( "{1,2}", "{1, 2}|" )]
+    public void ClosingFormatsAOneLineCall( string typed, string expected )
+    {
+        Assert.Equal( expected, Editor().Type( typed ).TextWithCaret );
+    }
+
+    [Fact]
+    public void ClosingACallOverSeveralLinesBreaksAndIndentsIt()
+    {
+        var editor = Editor().Type( "calculate(\n[total sales],\nsales[amount]>1)" );
+
+        Assert.Equal( "CALCULATE(\n    [Total Sales],\n    Sales[Amount] > 1\n)|", editor.TextWithCaret );
+    }
+
+    [Theory]
+    [InlineData( "SUMX(|)", "\n", "SUMX(\n    |\n)" )]
+    [InlineData( "", "var x = 1\nreturn\n", "VAR x = 1\nRETURN\n    |" )]
+    [InlineData( "", "var x =\n", "VAR x =\n    |" )]
+    [InlineData( "", "var x =\n1\nvar ", "VAR x =\n    1\nVAR |" )]
+    public void NewLinesAndDefinitionsAreIndented( string text, string typed, string expected )
+    {
+        Assert.Equal( expected, Editor( text ).Type( typed ).TextWithCaret );
+    }
+
+    [Fact]
+    public void FormatLineRespacesOneLineAndKeepsItsIndent()
+    {
+        var editor = Editor( "VAR x=1\n  sumx(sales,sales[amount]*2)+1" );
+
+        editor.FormatLine( 1 );
+
+        Assert.Equal( "VAR x=1\n  sumx(sales, sales[amount] * 2) + 1|", editor.TextWithCaret );
+    }
+}
