@@ -24,9 +24,9 @@ namespace Dax.Analyzer.Parser
 
         static readonly Dictionary<char, string> TypeWords = new Dictionary<char, string>
         {
-            ['E'] = "any scalar value", ['N'] = "a number", ['S'] = "a text value", ['D'] = "a date",
+            ['E'] = "an expression giving a scalar value", ['N'] = "a number", ['S'] = "a text value", ['D'] = "a date",
             ['I'] = "a whole number", ['L'] = "TRUE or FALSE", ['T'] = "a table expression",
-            ['F'] = "a filter: a condition on columns or a table", ['C'] = "a column reference",
+            ['F'] = "a condition on columns or a filter table", ['C'] = "a column reference",
             ['R'] = "a table of the model", ['M'] = "a measure", ['U'] = "a date column",
             ['W'] = "the name of the new column, in double quotes", ['A'] = "a column",
             ['K'] = "a column to group by", ['O'] = "ASC or DESC", ['X'] = "SKIP or DENSE",
@@ -83,9 +83,6 @@ namespace Dax.Analyzer.Parser
 
                         var function = ParseFunction(line, token++);
                         Functions.Add(function.Token, function);
-
-                        // An alternative built without a named parameter expects nothing.
-                        Types[(function.Name, null)] = ParamType.None;
                     }
                 }
             }
@@ -124,7 +121,7 @@ namespace Dax.Analyzer.Parser
                     ReturnCodes[returnField[0]], returnField.Contains('!'), returnField.Contains('~'), groups);
             }
 
-            // [Name:Codes=description]... : brackets for optional, dots for repeating, codes from TypeCodes.
+            // [Name:Codes=description]... or Name:Codes...=description: brackets for optional, dots for repeating.
             static ParameterMetadata ParseParameter(string functionName, string text, bool inRepeatableGroup)
             {
                 var parameter = new ParameterMetadata { Repeatable = inRepeatableGroup };
@@ -142,7 +139,14 @@ namespace Dax.Analyzer.Parser
 
                 var equals = text.IndexOf('=');
                 var description = equals < 0 ? null : text.Substring(equals + 1).Trim();
-                var nameAndCodes = (equals < 0 ? text : text.Substring(0, equals)).Split(':');
+                var head = equals < 0 ? text : text.Substring(0, equals);
+                if (head.EndsWith("...", StringComparison.Ordinal))
+                {
+                    parameter.Repeatable = true;
+                    head = head.Substring(0, head.Length - 3);
+                }
+
+                var nameAndCodes = head.Split(':');
                 var codes = nameAndCodes[1].Trim();
 
                 parameter.Name = nameAndCodes[0].Trim();
