@@ -76,4 +76,15 @@ public class EditorTests
 
         Assert.Equal( "VAR x=1\n  sumx(sales, sales[amount] * 2) + 1|", editor.TextWithCaret );
     }
+
+    [Fact]
+    public void CalltipHighlightsTheCurrentParameterInsideACall()
+    {
+        var editor = Editor().Type( "sumx(" );
+        Assert.Equal( "Table", editor.CalltipHighlight );
+
+        Assert.Equal( "Expression", editor.Type( "sales," ).CalltipHighlight );
+
+        Assert.Null( editor.Type( "1)" ).CalltipHighlight );
+    }
 }
