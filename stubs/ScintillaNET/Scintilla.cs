@@ -185,6 +185,18 @@ namespace ScintillaNET
             RaiseUpdateUI();
         }
 
+        /// <summary>
+        /// Keeps the selection when the focus comes (a TextBox selects all of a text whose
+        /// selection was never set).
+        /// </summary>
+        protected override void OnGotFocus(EventArgs e)
+        {
+            var start = SelectionStart;
+            var length = SelectedText.Length;
+            base.OnGotFocus(e);
+            Select(start, length);
+        }
+
         protected override void OnKeyUp(KeyEventArgs e)
         {
             base.OnKeyUp(e);
