@@ -1,5 +1,5 @@
-// Part of the stand-in for the DAX analyzer library (Dax.Analyzer): the semantic analysis.
-using System;
+// Part of the stand-in for the DAX analyzer library (Dax.Analyzer): the semantic analysis, which
+// parses DAX text against a model into a tree of nodes (see Ast/DaxTreeParser.cs).
 using Dax.Analyzer.Ast;
 using Microsoft.AnalysisServices.Tabular;
 
@@ -13,9 +13,14 @@ namespace Dax.Analyzer
 
     public class SemanticAnalysis
     {
-        public SemanticAnalysis( string dax, Model model )
+        /// <summary>
+        /// Parses the text: as a query when isQuery is set or the text starts with DEFINE or
+        /// EVALUATE (so the tree's root is a QueryNode), as a DDL script when it starts with MEASURE,
+        /// COLUMN or TABLE, else as one expression.
+        /// </summary>
+        public SemanticAnalysis( string dax, Model model, bool isQuery = false )
         {
-            throw new NotImplementedException( "Semantic analysis comes with the Auto-complete issue." );
+            SemanticTree = new DaxTreeParser( dax, model ).Parse( isQuery );
         }
 
         public DaxBaseNode SemanticTree { get; }
