@@ -1147,7 +1147,7 @@ namespace DaxscillaEditor.Features.AutoComplete
 			{
 				AddDdlObjectProps(opener, node);
 			}
-			else if (editor.Mode == DaxEditMode.Query || HasBefore(t => t.Type == 355 || t.Type == 351 || t.Type == 352 || t.Type == 353 || t.Type == 361))
+			else if (editor.Mode == DaxEditMode.Object || HasBefore(t => t.Type == 355 || t.Type == 351 || t.Type == 352 || t.Type == 353 || t.Type == 361))
 			{
 				if (!IsAutoCompleteOpener(opener) &&
 						(IsIn<VariableDeclarationNode>(node) || (node is VariableDeclarationBlockNode vcdn && vcdn.ReturnExpression is UnknownNode)))
