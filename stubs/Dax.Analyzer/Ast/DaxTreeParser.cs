@@ -105,19 +105,8 @@ namespace Dax.Analyzer.Ast
                 : first >= MeasureKeyword && first <= TableKeyword ? ParseScript()
                 : ParseExpressionRoot();
 
-            // Statements take in the blanks after them, the last one up to the end of the text,
-            // where the caret stands while they are typed.
             root.FromChar = 0;
             root.ToChar = textLength;
-            if (root is QueryNode || root is DdlScriptNode)
-            {
-                for (var i = 0; i < root.Children.Count; i++)
-                {
-                    var next = i + 1 < root.Children.Count ? root.Children[i + 1].FromChar : textLength + 1;
-                    root.Children[i].ToChar = Math.Max( root.Children[i].ToChar, next - 1 );
-                }
-            }
-
             return root;
         }
 

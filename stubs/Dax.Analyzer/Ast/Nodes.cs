@@ -69,10 +69,15 @@ namespace Dax.Analyzer.Ast
             return levels.SelectMany( l => l ).Select( d => d.Variable ).ToList();
         }
 
-        /// <summary>The deepest node whose range holds the position; this node when no child holds it.</summary>
+        /// <summary>
+        /// The deepest node at the position: one whose range holds it, else one that ends right
+        /// before it (a caret just after a word being typed is at that word); this node when no
+        /// child is at it.
+        /// </summary>
         public DaxBaseNode GetNodeAtPos( int position )
         {
-            var child = children.FirstOrDefault( c => c.FromChar <= position && position <= c.ToChar );
+            var child = children.FirstOrDefault( c => c.FromChar <= position && position <= c.ToChar ) ??
+                children.LastOrDefault( c => c.FromChar <= position && position == c.ToChar + 1 );
             return child == null ? this : child.GetNodeAtPos( position );
         }
     }
