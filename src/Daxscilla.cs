@@ -185,7 +185,7 @@ namespace DaxscillaEditor
 
         public SemanticAnalysis GetSemanticAnalysis( string dax )
         {
-            return new SemanticAnalysis( dax, Model );
+            return new SemanticAnalysis( dax, Model, Mode == DaxEditMode.Query );
         }
 
         public CalltipInfo GetParameterCalltipInfo()
