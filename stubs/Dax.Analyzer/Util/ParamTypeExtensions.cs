@@ -14,7 +14,7 @@ namespace Dax.Analyzer.Util
         /// <summary>True when value holds any of the flags; the callers pass only single-bit members, so it tests the same as HasAnyFlag.</summary>
         public static bool HasAnyFlagX(this ParamType value, ParamType flags)
         {
-            return (value & flags) != 0;
+            return HasAnyFlag(value, flags);
         }
 
         /// <summary>True when value holds every bit of flags.</summary>
