@@ -414,7 +414,8 @@ namespace DaxscillaEditor
 
                             if (breakClose)
                             {
-                                editor.ReplaceRange( cursorToken.StartIndex, cursorToken.StartIndex, "\n", false );
+                                // The closer has moved one place right when the opener was broken.
+                                editor.ReplaceRange( cursorToken.StartIndex + ( breakOpen ? 1 : 0 ), cursorToken.StartIndex + ( breakOpen ? 1 : 0 ), "\n", false );
                                 endLine++;
                             }
 

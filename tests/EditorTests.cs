@@ -52,9 +52,8 @@ public class EditorTests
     [Fact]
     public void ClosingACallOverSeveralLinesBreaksAndIndentsIt()
     {
-        var editor = Editor().Type( "calculate(\n[total sales],\nsales[amount]>1)" );
-
-        Assert.Equal( "CALCULATE(\n    [Total Sales],\n    Sales[Amount] > 1\n)|", editor.TextWithCaret );
+        Assert.Equal( "CALCULATE(\n    [Total Sales],\n    Sales[Amount] > 1\n)|", Editor().Type( "calculate(\n[total sales],\nsales[amount]>1)" ).TextWithCaret );
+        Assert.Equal( "CALCULATE(\n    [Total Sales],\n    Sales[Amount] > 1\n)|", Editor().Type( "calculate([total sales],\nsales[amount]>1)" ).TextWithCaret );
     }
 
     [Theory]
