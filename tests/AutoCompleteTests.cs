@@ -207,6 +207,15 @@ public class AutoCompleteTests
     }
 
     [Fact]
+    public void WhitespaceAfterAnOpenerClosesTheListSoEnterBreaksTheLine()
+    {
+        var editor = Editor( DaxEditMode.Object ).Type( "SUMX(Sales, " );
+
+        Assert.Empty( editor.PopupItems );
+        Assert.Equal( "SUMX(Sales, \n    |", editor.Press( Keys.Enter ).TextWithCaret );
+    }
+
+    [Fact]
     public void EscapeCloses()
     {
         var editor = Editor( DaxEditMode.Object ).Type( "SUM(" ).Press( Keys.Escape );

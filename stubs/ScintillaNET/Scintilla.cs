@@ -209,8 +209,19 @@ namespace ScintillaNET
             RaiseUpdateUI();
         }
 
-        /// <summary>Raises UpdateUI when the text or the caret changed since it was last raised.</summary>
+        /// <summary>
+        /// Raises UpdateUI when the text or the caret changed since it was last raised; like
+        /// Scintilla, which raises it when it repaints, only after what is already queued has run.
+        /// </summary>
         private void RaiseUpdateUI()
+        {
+            if (IsHandleCreated)
+                BeginInvoke(new Action(RaiseQueuedUpdateUI));
+            else
+                RaiseQueuedUpdateUI();
+        }
+
+        private void RaiseQueuedUpdateUI()
         {
             var text = Text;
             var change = (text != lastText ? UpdateChange.Content : 0) | (CurrentPosition != lastCaret ? UpdateChange.Selection : 0);
