@@ -125,7 +125,6 @@ namespace ScintillaNET
             var y = PointYFromPosition(position);
             callTip.Location = new Point(Math.Max(0, PointXFromPosition(position)), y >= callTip.Height + 2 ? y - callTip.Height - 2 : y + Font.Height + 2);
             callTip.Visible = true;
-            callTip.BringToFront();
             CallTipActive = true;
         }
 
