@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using Dax.Analyzer.Ast;
+using Dax.Analyzer.Ast.Visitor;
 
 namespace DaxscillaEditor.Features.AutoComplete
 {
@@ -10,15 +12,7 @@ namespace DaxscillaEditor.Features.AutoComplete
         /// </summary>
         private bool IsIn<T>( DaxBaseNode node, Func<T, bool> predicate ) where T : DaxBaseNode
         {
-            for (var n = node; n != null; n = n.Parent)
-            {
-                if (n is T t && predicate( t ))
-                {
-                    return true;
-                }
-            }
-
-            return false;
+            return new[] { node }.Concat( node.Ancestors() ).OfType<T>().Any( predicate );
         }
     }
 }
