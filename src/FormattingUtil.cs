@@ -614,7 +614,7 @@ namespace DaxscillaEditor
                     var table = added == '\'' && cursorToken.Type == ESCAPED_IDENTIFIER ? cursorToken : prevToken;
                     var tableIdentifier = editor.Model.Tables.Find( table.Text );
 
-                    if (DaxParserHelper.IsMaybeTableRef( prevToken ) && tableIdentifier != null)
+                    if (DaxParserHelper.IsMaybeTableRef( table ) && tableIdentifier != null)
                     {
                         // A keyword that also names a table is left alone inside TREATAS, CONVERT
                         // or CAST, where it reads as a data type.

@@ -30,6 +30,7 @@ public class EditorTests
     [Theory]
     [InlineData( "sales[amount]", false, "Sales[Amount]|" )]
     [InlineData( "'sales'[amount]", false, "'Sales'[Amount]|" )]
+    [InlineData( "'sales'", false, "'Sales'|" )]
     [InlineData( "[total sales]", false, "[Total Sales]|" )]
     [InlineData( "sales[total sales]", false, "[Total Sales]|" )]
     [InlineData( "[amount]", true, "Sales[Amount]|" )]
