@@ -32,8 +32,6 @@ namespace Microsoft.AnalysisServices.Tabular
             this.setParent = setParent;
         }
 
-        public int Count => items.Count;
-
         public void Add( T item )
         {
             setParent( item );

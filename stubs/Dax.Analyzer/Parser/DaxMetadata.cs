@@ -92,32 +92,29 @@ namespace Dax.Analyzer.Parser
             {
                 var fields = line.Split('|');
                 var name = fields[0].Trim();
-                var returnField = fields.Length > 1 ? fields[1].Trim() : "V";
+                var returnField = fields[1].Trim();
                 var groups = new List<ParameterGroupMetadata>();
 
-                if (fields.Length > 2)
+                foreach (var groupText in fields[2].Split(';').Select(g => g.Trim()).Where(g => g.Length > 0))
                 {
-                    foreach (var groupText in fields[2].Split(';').Select(g => g.Trim()).Where(g => g.Length > 0))
+                    var text = groupText;
+                    var repeatable = false;
+                    var optional = false;
+                    while (text[0] == '*' || text[0] == '?')
                     {
-                        var text = groupText;
-                        var repeatable = false;
-                        var optional = false;
-                        while (text[0] == '*' || text[0] == '?')
-                        {
-                            repeatable |= text[0] == '*';
-                            optional |= text[0] == '?';
-                            text = text.Substring(1);
-                        }
-
-                        var parameters = text.Split(',').Select(p => ParseParameter(name, p.Trim(), repeatable)).ToArray();
-                        groups.Add(new ParameterGroupMetadata(parameters, repeatable, optional));
+                        repeatable |= text[0] == '*';
+                        optional |= text[0] == '?';
+                        text = text.Substring(1);
                     }
+
+                    var parameters = text.Split(',').Select(p => ParseParameter(name, p.Trim(), repeatable)).ToArray();
+                    groups.Add(new ParameterGroupMetadata(parameters, repeatable, optional));
                 }
 
                 if (groups.Count == 0)
                     groups.Add(new ParameterGroupMetadata(new ParameterMetadata[0], false, false));
 
-                return new FunctionMetadata(name, token, fields.Length > 3 ? fields[3].Trim() : name,
+                return new FunctionMetadata(name, token, fields[3].Trim(),
                     ReturnCodes[returnField[0]], returnField.Contains('!'), returnField.Contains('~'), groups);
             }
 
