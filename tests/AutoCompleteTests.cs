@@ -106,6 +106,21 @@ public class AutoCompleteTests
     }
 
     [Theory]
+    [InlineData( "'prod", "Product Info", "Product Info[Size]" )]
+    [InlineData( "'Product Info'[", "Product Info[Size]" )]
+    [InlineData( "'Sales'[", "Sales[Amount]", "Sales[Quantity]" )]
+    public void AQuotedNameInAFilterOffersWhatItNames( string typed, params string[] offered )
+    {
+        var editor = Editor( DaxEditMode.Object );
+        var productInfo = new Table { Name = "Product Info" };
+        productInfo.Columns.Add( new DataColumn { Name = "Size", DataType = DataType.String } );
+        editor.Model.Tables.Add( productInfo );
+
+        var items = Items( editor.Type( "CALCULATE([Total Sales], " + typed ) );
+        Assert.All( offered, o => Assert.Contains( o, items ) );
+    }
+
+    [Theory]
     [InlineData( "'Product'[Color] =", "Product[Color]", "UPPER", "ABS" )]
     [InlineData( "Sales[Quantity] >", "Sales[Quantity]", "ABS", "UPPER" )]
     public void AComparisonInAFilterOffersItsColumnAndFunctionsOfItsType( string predicate, string column, string offered, string notOffered )
@@ -196,6 +211,7 @@ public class AutoCompleteTests
 
         Assert.Equal( new[] { "Sales[Quantity]" }, Items( editor ) );
         Assert.Empty( Items( editor.Type( "x" ) ) );
+        Assert.False( Editor( DaxEditMode.Object ).Type( "zzz" ).PopupShown );
     }
 
     [Theory]
@@ -213,6 +229,16 @@ public class AutoCompleteTests
 
         Assert.Empty( editor.PopupItems );
         Assert.Equal( "SUMX(Sales, \n    |", editor.Press( Keys.Enter ).TextWithCaret );
+    }
+
+    [Fact]
+    public void TheSelectedItemsDetailsFollowTheSelectionAndCloseWithTheList()
+    {
+        var editor = Editor( DaxEditMode.Object ).Type( "SUMX(Sales, Sales[" );
+
+        Assert.Equal( "Column\nDecimal", editor.PopupDetails );
+        Assert.Equal( "Column\nDateTime", editor.Press( Keys.Down ).PopupDetails );
+        Assert.Null( editor.Press( Keys.Escape ).PopupDetails );
     }
 
     [Fact]

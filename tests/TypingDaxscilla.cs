@@ -60,6 +60,11 @@ public class TypingDaxscilla : Daxscilla
     /// <summary>The items the auto-complete popup lists now; empty while it is hidden.</summary>
     public AutoCompleteItem[] PopupItems => PopupList.Visible ? PopupList.Items.Cast<AutoCompleteItem>().ToArray() : new AutoCompleteItem[0];
 
+    public bool PopupShown => PopupList.Visible;
+
+    /// <summary>The details shown beside the popup's selected item; null when none are shown.</summary>
+    public string PopupDetails => Controls.OfType<Label>().SingleOrDefault( l => !( l is CallTip ) && l.Visible )?.Text;
+
     public AutoCompleteItem PopupSelectedItem => PopupList.Visible ? PopupList.SelectedItem as AutoCompleteItem : null;
 
     /// <summary>The highlighted part of the calltip shown; null when none is shown.</summary>

@@ -10,13 +10,15 @@ using DaxscillaEditor.Features.AutoComplete;
 namespace DaxscillaEditor.PopupControl
 {
     /// <summary>
-    /// The auto-complete list: a list box inside the editor, under the caret. It hands the focus
-    /// straight back to the editor, so the keys keep going to the editor and the manager.
+    /// The auto-complete list: a list box inside the editor, under the caret, with the selected
+    /// item's details beside it. It hands the focus straight back to the editor, so the keys keep
+    /// going to the editor and the manager.
     /// </summary>
     public class AutoCompletePopup : IAutoCompletePopup
     {
         private readonly Daxscilla editor;
         private readonly ListBox listBox;
+        private readonly Label details;
         private List<AutoCompleteItem> items = new List<AutoCompleteItem>();
         private volatile bool visible;
 
@@ -31,7 +33,16 @@ namespace DaxscillaEditor.PopupControl
                 Size = new Size( 320, 160 ),
                 DisplayMember = nameof( AutoCompleteItem.DisplayText )
             };
+            details = new Label
+            {
+                Visible = false,
+                BorderStyle = BorderStyle.FixedSingle,
+                BackColor = SystemColors.Info,
+                ForeColor = SystemColors.InfoText,
+                Padding = new Padding( 3 )
+            };
             listBox.GotFocus += ( s, e ) => editor.Focus();
+            listBox.SelectedIndexChanged += ( s, e ) => ShowDetails();
             listBox.DoubleClick += ( s, e ) =>
             {
                 if (SelectedItem != null)
@@ -40,6 +51,7 @@ namespace DaxscillaEditor.PopupControl
                 }
             };
             editor.Controls.Add( listBox );
+            editor.Controls.Add( details );
         }
 
         /// <summary>Whether the popup is shown, whether or not the editor itself is on screen.</summary>
@@ -47,11 +59,20 @@ namespace DaxscillaEditor.PopupControl
 
         public AutoCompleteItem SelectedItem => listBox.SelectedItem as AutoCompleteItem;
 
-        /// <summary>Lists the items by priority, then order text, under the given position.</summary>
+        /// <summary>
+        /// Lists the items by priority, then order text, under the given position; stays hidden
+        /// when no item survives the filter.
+        /// </summary>
         public void Show( int position, IList<AutoCompleteItem> items, string filter )
         {
             this.items = items.OrderBy( i => i.Priority ).ThenBy( i => i.OrderText, StringComparer.OrdinalIgnoreCase ).ToList();
             FilterItems( filter );
+
+            if (listBox.Items.Count == 0)
+            {
+                Hide();
+                return;
+            }
 
             var x = editor.PointXFromPosition( position );
             var y = editor.PointYFromPosition( position ) + editor.Font.Height + 2;
@@ -66,6 +87,18 @@ namespace DaxscillaEditor.PopupControl
             listBox.Visible = true;
             listBox.BringToFront();
             visible = true;
+            ShowDetails();
+        }
+
+        /// <summary>The selected item's title, data type and description, beside the list.</summary>
+        private void ShowDetails()
+        {
+            var item = SelectedItem;
+            details.Text = item == null ? "" : string.Join( "\n", new[] { item.TooltipTitle, item.AdditionalDisplayText, item.TooltipDescription }.Where( t => !string.IsNullOrEmpty( t ) ) );
+            details.Size = TextRenderer.MeasureText( details.Text, details.Font, new Size( 320, 0 ), TextFormatFlags.WordBreak ) + new Size( 10, 10 );
+            details.Location = new Point( listBox.Right + details.Width > editor.ClientSize.Width ? Math.Max( 0, listBox.Left - details.Width ) : listBox.Right, listBox.Top );
+            details.Visible = visible && details.Text != "";
+            details.BringToFront();
         }
 
         public void FilterItems( string filter )
@@ -119,6 +152,7 @@ namespace DaxscillaEditor.PopupControl
         {
             visible = false;
             listBox.Visible = false;
+            details.Visible = false;
         }
     }
 
@@ -126,7 +160,8 @@ namespace DaxscillaEditor.PopupControl
     {
         /// <summary>
         /// Matches the filter against the start (or, in Contains mode, anywhere) of the display or
-        /// order text, ignoring case; an empty filter keeps every item.
+        /// order text, ignoring case and single quotes, so a quoted table name matches whether the
+        /// item shows it quoted or not; an empty filter keeps every item.
         /// </summary>
         public static bool FilterItem( AutoCompleteItem item, string filter, AutoCompleteFilterMode mode )
         {
@@ -135,10 +170,11 @@ namespace DaxscillaEditor.PopupControl
                 return true;
             }
 
-            return new[] { item.DisplayText, item.OrderText }.Any( text =>
+            filter = filter.Replace( "'", "" );
+            return new[] { item.DisplayText, item.OrderText }.Select( t => ( t ?? "" ).Replace( "'", "" ) ).Any( text =>
                 mode == AutoCompleteFilterMode.Contains
-                    ? ( text ?? "" ).IndexOf( filter, StringComparison.OrdinalIgnoreCase ) >= 0
-                    : ( text ?? "" ).StartsWith( filter, StringComparison.OrdinalIgnoreCase ) );
+                    ? text.IndexOf( filter, StringComparison.OrdinalIgnoreCase ) >= 0
+                    : text.StartsWith( filter, StringComparison.OrdinalIgnoreCase ) );
         }
     }
 }
