@@ -116,10 +116,13 @@ namespace DaxscillaEditor
             return Lines[lineIndex];
         }
 
-        /// <summary>The index of the token holding the position; the token count past the end.</summary>
+        /// <summary>
+        /// The index of the token holding the position; -1 before the text, the token count past
+        /// the end.
+        /// </summary>
         public int GetTokenIndexAtPos( int position )
         {
-            return Tokens.FirstOrDefault( t => t.StopIndex >= position )?.TokenIndex ?? Tokens.Count;
+            return position < 0 ? -1 : Tokens.FirstOrDefault( t => t.StopIndex >= position )?.TokenIndex ?? Tokens.Count;
         }
 
         /// <summary>

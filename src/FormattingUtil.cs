@@ -155,11 +155,16 @@ namespace DaxscillaEditor
         public static void FormatLine( IDaxEditor editor, IDaxFormattingOptions options, int lineNumber )
         {
             var line = editor.GetLine( lineNumber );
-            var firstToken = editor.GetTokenIndexAtPos( line.Position + line.Indentation );
+            // The line's first token is the one after its leading blanks, spaces or tabs; a caret
+            // past them moves by the change of their length too.
+            var blanks = DaxParserHelper.GetTokenAtPos( editor.Tokens, line.Position );
+            var blanksEnd = DaxParserHelper.IsWhitespace( blanks ) ? Math.Min( blanks.StopIndex + 1, line.EndPosition ) : line.Position;
+            var firstToken = editor.GetTokenIndexAtPos( blanksEnd );
             var lastToken = editor.GetTokenIndexAtPos( line.EndPosition - 1 );
 
             var s = IndentString( line.Indentation, options ) +
                     GetFormattedLine( editor.Tokens, options, firstToken, lastToken, editor.Position, out var newCursorPos );
+            newCursorPos += editor.Position >= blanksEnd ? IndentString( line.Indentation, options ).Length - ( blanksEnd - line.Position ) : 0;
 
             s += line.Index == ( editor.LineCount - 1 ) ? "" : "\n";
             editor.ReplaceRange(

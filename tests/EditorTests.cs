@@ -67,14 +67,19 @@ public class EditorTests
         Assert.Equal( expected, Editor( text ).Type( typed ).TextWithCaret );
     }
 
-    [Fact]
-    public void FormatLineRespacesOneLineAndKeepsItsIndent()
+    [Theory]
+    [InlineData( "VAR x=1\n  sumx(sales,sales[amount]*2)+1", false, "VAR x=1\n  sumx(sales, sales[amount] * 2) + 1|" )]
+    [InlineData( "VAR x = 1\n\tsum  (Sales[Qty])", false, "VAR x = 1\n    sum(Sales[Qty])|" )]
+    [InlineData( "VAR x = 1\n\tsum  (Sales[Qty])", true, "VAR x = 1\n\tsum(Sales[Qty])|" )]
+    [InlineData( "", false, "|" )]
+    public void FormatLineRespacesOneLineAndKeepsItsIndent( string text, bool useTabs, string expected )
     {
-        var editor = Editor( "VAR x=1\n  sumx(sales,sales[amount]*2)+1" );
+        var editor = Editor( text );
+        editor.Settings.UseTabs = useTabs;
 
-        editor.FormatLine( 1 );
+        editor.FormatLine( editor.LineCount - 1 );
 
-        Assert.Equal( "VAR x=1\n  sumx(sales, sales[amount] * 2) + 1|", editor.TextWithCaret );
+        Assert.Equal( expected, editor.TextWithCaret );
     }
 
     [Fact]
