@@ -211,7 +211,19 @@ public class AutoCompleteTests
 
         Assert.Equal( new[] { "Sales[Quantity]" }, Items( editor ) );
         Assert.Empty( Items( editor.Type( "x" ) ) );
-        Assert.False( Editor( DaxEditMode.Object ).Type( "zzz" ).PopupShown );
+    }
+
+    [Theory]
+    [InlineData( "zz" )]
+    [InlineData( "zzzz" )]
+    [InlineData( "IF(1 = 1, \"" )]
+    [InlineData( "IF(1 = 1, \"yes\", \"no\")" )]
+    public void AfterAWordThatMatchesNothingOrInAStringNoListIsShownAndEnterMakesANewLine( string typed )
+    {
+        var editor = Editor( DaxEditMode.Object ).Type( typed );
+
+        Assert.False( editor.PopupShown );
+        Assert.StartsWith( typed + "\n", editor.Press( Keys.Enter ).Text );
     }
 
     [Theory]

@@ -277,9 +277,9 @@ namespace DaxscillaEditor.Features.AutoComplete
 		{
 			// True when the token ends in its own closing quote or bracket character. Callers then
 			// exclude that last character from the filter, or replace through it on insert.
-			return (token.Type == 397 && editor.GetCharAt(token.StopIndex) == '\'') ||
+			return token.StopIndex > token.StartIndex && ((token.Type == 397 && editor.GetCharAt(token.StopIndex) == '\'') ||
 					(token.Type == 398 && editor.GetCharAt(token.StopIndex) == ']') ||
-					(token.Type == 396 && editor.GetCharAt(token.StopIndex) == '"');
+					(token.Type == 396 && editor.GetCharAt(token.StopIndex) == '"'));
 		}
 
 		/// <summary>
@@ -1295,7 +1295,8 @@ namespace DaxscillaEditor.Features.AutoComplete
 
 					if (copiedItems.Any())
 					{
-						editor.BeginInvoke(new Action(() => Popup.Show(position, copiedItems, filterString)));
+						var filter = filterString;
+						editor.BeginInvoke(new Action(() => Popup.Show(position, copiedItems, filter)));
 					}
 				}
 			}
