@@ -328,7 +328,7 @@ namespace DaxscillaEditor
                 return "''";
             }
 
-            var quotedName = "'" + unquotedTableName + "'";
+            var quotedName = "'" + unquotedTableName.Replace( "'", "''" ) + "'";
 
             if (alwaysQuote)
             {
@@ -625,7 +625,7 @@ namespace DaxscillaEditor
                         // or CAST, where it reads as a data type.
                         if (!DaxParserHelper.IsKeyword( prevToken ) || !CurrentFunctionExpectsDataType( prevToken, orgTokens ))
                         {
-                            var replaceTable = table.Type == ESCAPED_IDENTIFIER ? "'" + tableIdentifier.Name + "'" : tableIdentifier.GetRef( formattingOptions );
+                            var replaceTable = table.Type == ESCAPED_IDENTIFIER ? GetTableRef( tableIdentifier.Name, true ) : tableIdentifier.GetRef( formattingOptions );
 
                             editor.ReplaceRange(
                                 table.StartIndex,
@@ -670,7 +670,7 @@ namespace DaxscillaEditor
 
                         if (tableIdentifier != null)
                         {
-                            var replaceTable = prevToken.Type == ESCAPED_IDENTIFIER ? "'" + tableIdentifier.Name + "'" : tableIdentifier.GetRef( formattingOptions );
+                            var replaceTable = prevToken.Type == ESCAPED_IDENTIFIER ? GetTableRef( tableIdentifier.Name, true ) : tableIdentifier.GetRef( formattingOptions );
                             var col = tableIdentifier.Columns.Find( cursorToken.Text );
 
                             if (col != null)

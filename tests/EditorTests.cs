@@ -12,6 +12,9 @@ public class EditorTests
         sales.Measures.Add( new Measure { Name = "Total Sales", Expression = "SUM(Sales[Amount])" } );
         var model = new Model();
         model.Tables.Add( sales );
+        var storeSales = new Table { Name = "Store's Sales" };
+        storeSales.Columns.Add( new DataColumn { Name = "Qty", DataType = DataType.Int64 } );
+        model.Tables.Add( storeSales );
 
         var editor = new TypingDaxscilla( model, text );
         editor.Settings.ShowAutoComplete = false;
@@ -31,6 +34,8 @@ public class EditorTests
     [InlineData( "sales[amount]", false, "Sales[Amount]|" )]
     [InlineData( "'sales'[amount]", false, "'Sales'[Amount]|" )]
     [InlineData( "'sales'", false, "'Sales'|" )]
+    [InlineData( "'store''s sales'", false, "'Store''s Sales'|" )]
+    [InlineData( "'store''s sales'[qty]", false, "'Store''s Sales'[Qty]|" )]
     [InlineData( "[total sales]", false, "[Total Sales]|" )]
     [InlineData( "sales[total sales]", false, "[Total Sales]|" )]
     [InlineData( "[amount]", true, "Sales[Amount]|" )]
