@@ -524,7 +524,7 @@ namespace DaxscillaEditor.Features.AutoComplete
 				// alternative has no parameter of its own, the calltip's current parameter name is
 				// used for the lookup.
 				if (!DaxMetadata.ParameterNameToTypeMap.TryGetValue((calltip.Function.Name, alt.Parameter?.Name ?? calltip.Parameter.Name), out var parameterTypes))
-					throw new NotImplementedException($"Unknown parameter '{alt.Parameter.Name}' on function '{calltip.Function.Name}'");
+					throw new NotImplementedException($"Unknown parameter '{alt.Parameter?.Name ?? calltip.Parameter.Name}' on function '{calltip.Function.Name}'");
 				combinedParameterTypes = combinedParameterTypes | parameterTypes;
 			}
 			return combinedParameterTypes;
@@ -1212,7 +1212,7 @@ namespace DaxscillaEditor.Features.AutoComplete
 							{
 								items.AddRange(GetACItemsForColumns(node.EvaluationContext.ActiveRowContexts.SelectMany(sm => sm.Iterator.Columns).Where(c => c.DataType.IsDateOrNumeric()), 1));
 							}
-							if (expectedParamTypes.HasFlag(ParamType.Integer))
+							if (expectedParamTypes.HasFlag(ParamType.Date))
 							{
 								items.AddRange(GetACItemsForColumns(node.EvaluationContext.ActiveRowContexts.SelectMany(sm => sm.Iterator.Columns).Where(c => c.DataType == DataType.DateTime), 1));
 							}
