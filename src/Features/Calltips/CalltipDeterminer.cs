@@ -156,10 +156,12 @@ namespace DaxscillaEditor.Features.Calltips
                         }
                         break;
 
+                    case 400:
                     case 402:
                         nestLevel++;
                         break;
 
+                    case 401:
                     case 403:
                         if (nestLevel == 0)
                         {
