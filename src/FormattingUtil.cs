@@ -453,7 +453,8 @@ namespace DaxscillaEditor
 
                             // Each line after one that opens more than it closes goes one level
                             // deeper, and a line that closes more than it opens goes one level
-                            // back; the indent is relative to the opener's line.
+                            // back; the indent is relative to the opener's line, which keeps it
+                            // and opens a level whatever closers come before the opener.
                             for (var lineIndex = openingLine; lineIndex <= endLine; lineIndex++)
                             {
                                 var open = editor.Tokens.Where( t => t.Line == lineIndex && ( t.IsOpener() || t.IsCloser() ) )
@@ -464,7 +465,7 @@ namespace DaxscillaEditor
                                     indentDiff++;
                                 }
 
-                                if (open < 0)
+                                if (open < 0 && lineIndex > openingLine)
                                 {
                                     indentDiff--;
                                 }
@@ -473,7 +474,7 @@ namespace DaxscillaEditor
 
                                 editor.SetIndent( lineIndex, expectedIndent, formattingOptions );
 
-                                lastIndentDepth = open;
+                                lastIndentDepth = lineIndex == openingLine ? 1 : open;
                             }
 
                             // Caret goes to the end of the last block line, before its newline

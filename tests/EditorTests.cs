@@ -60,6 +60,7 @@ public class EditorTests
     {
         Assert.Equal( "CALCULATE(\n    [Total Sales],\n    Sales[Amount] > 1\n)|", Editor().Type( "calculate(\n[total sales],\nsales[amount]>1)" ).TextWithCaret );
         Assert.Equal( "CALCULATE(\n    [Total Sales],\n    Sales[Amount] > 1\n)|", Editor().Type( "calculate([total sales],\nsales[amount]>1)" ).TextWithCaret );
+        Assert.Equal( "IF(\n    1\n) + SUM(\n    1\n)|", Editor().Type( "if(\n1\n) + sum(\n1\n)" ).TextWithCaret );
     }
 
     [Theory]
