@@ -84,6 +84,7 @@ public class CalltipTests
             "SUMMARIZECOLUMNS ( GroupBy_ColumnName , ... , [FilterTable] , ... , [Name1] , [Expression1] , ...) <[Name1]> Name: the name of the new column, in double quotes.",
             "SUMMARIZECOLUMNS ( ... , GroupBy_ColumnName2 , ... , [FilterTable] , ... , [Name] , [Expression] , ...) <GroupBy_ColumnName2> GroupBy ColumnName: a column to group by."
         }, Show( At( "SUMMARIZECOLUMNS(Sales[Color], |" ) ) );
+        Assert.Single( At( "SUMMARIZECOLUMNS(|Sales[Color], \"x\", [Total Sales])" ).SyntaxAlternatives );
         Assert.Equal( new[] { "CONCATENATEX ( Table , Expression , [Delimiter] , [OrderBy_Expression1] , [Order1] , ...) <[OrderBy_Expression1]> Value to sort the rows by" },
             Show( At( "CONCATENATEX(T, T[c], \", \", |" ) ) );
 
@@ -120,5 +121,6 @@ public class CalltipTests
         Assert.Equal( (101, 1), (At( "SUMX(FILTER(T, |" ).FunctionToken, At( "SUMX(FILTER(T, |" ).ParameterIndex) );
         Assert.Equal( (254, 1), (At( "SUMX(FILTER(T, x), |" ).FunctionToken, At( "SUMX(FILTER(T, x), |" ).ParameterIndex) );
         Assert.Equal( (254, 1), (At( "SUMX(T, (1 + |" ).FunctionToken, At( "SUMX(T, (1 + |" ).ParameterIndex) );
+        Assert.Equal( 0, At( "TREATAS({\"Red\", \"Blue\"|" ).ParameterIndex );
     }
 }

@@ -52,6 +52,7 @@ namespace DaxscillaEditor.Features.Calltips
             var nestLevel = 0;
             var paramIndex = 0;
             var firstParamPos = -1;
+            var groupLevel = 0;
             var parameterTokens = new List<IToken>();
 
             // Walks left from the cursor counting commas at the current depth; the first unmatched
@@ -105,18 +106,23 @@ namespace DaxscillaEditor.Features.Calltips
                             var token2 = GetPrevNonIgnoredToken(tokens, pos, 1, out int pos2);
 
                             // The unmatched parenthesis may belong to a grouping rather than a
-                            // call; the scan then continues outward to the next enclosing level.
+                            // call; the scan then continues outward to the next enclosing level,
+                            // counting arguments afresh, as the commas passed were inside it.
                             if (IsFunction(token2))
                             {
                                 // Arguments to the right of the cursor are added too, so the hint
                                 // knows how many follow; the list is sorted afterwards because the
                                 // left scan added them in reverse order.
-                                AddParamsOnRight(baseIndex, tokens, ref parameterTokens);
+                                AddParamsOnRight(baseIndex + 1, groupLevel, tokens, ref parameterTokens);
 
                                 parameterTokens.Sort((t1, t2) => t1.StartIndex.CompareTo(t2.StartIndex));
 
                                 return GetCalltipInfo(new CalltipRequest(tokens, token2, parameterTokens, paramIndex));
                             }
+
+                            paramIndex = 0;
+                            parameterTokens.Clear();
+                            groupLevel++;
                         }
                         else
                         {
@@ -130,13 +136,12 @@ namespace DaxscillaEditor.Features.Calltips
         }
 
         /// <summary>
-        /// Scans right from the cursor to the closing parenthesis of the current call, adding the
-        /// start token of each argument after a top-level comma.
+        /// Scans right from the cursor, inside nestLevel groupings of the current call, to its
+        /// closing parenthesis, adding the start token of each argument after a top-level comma.
         /// </summary>
-        static void AddParamsOnRight(int tokenIndex, IReadOnlyList<IToken> tokens, ref List<IToken> parameterTokens)
+        static void AddParamsOnRight(int tokenIndex, int nestLevel, IReadOnlyList<IToken> tokens, ref List<IToken> parameterTokens)
         {
             var commaCount = 0;
-            var nestLevel = 0;
 
             for (var i = tokenIndex; i < tokens.Count; i++)
             {
