@@ -28,8 +28,6 @@ namespace DaxscillaEditor.Features.Calltips
 
             var token = tokens[baseIndex];
 
-            GetPrevNonWhitespace(tokens, baseIndex);
-
             IToken nextToken = null;
             for (var i = baseIndex + 1; i < tokens.Count; i++)
             {
@@ -51,7 +49,6 @@ namespace DaxscillaEditor.Features.Calltips
             
             var nestLevel = 0;
             var paramIndex = 0;
-            var firstParamPos = -1;
             var groupLevel = 0;
             var parameterTokens = new List<IToken>();
 
@@ -71,9 +68,6 @@ namespace DaxscillaEditor.Features.Calltips
                     case 404:
                         if (nestLevel == 0)
                         {
-                            if (firstParamPos == -1)
-                                firstParamPos = pos + 1;
-
                             nextToken = GetNext(tk, tokens);
 
                             // A comma at the very end has no following token, so the comma itself
@@ -100,15 +94,12 @@ namespace DaxscillaEditor.Features.Calltips
                             // Open paren means found an unbalanced, which is a param
                             parameterTokens.Add(GetNext(tk, tokens));
 
-                            if (firstParamPos == -1)
-                                firstParamPos = pos + 1;
-
-                            var token2 = GetPrevNonIgnoredToken(tokens, pos, 1, out int pos2);
+                            var functionToken = GetPrevNonIgnoredToken(tokens, pos, 1, out _);
 
                             // The unmatched parenthesis may belong to a grouping rather than a
                             // call; the scan then continues outward to the next enclosing level,
                             // counting arguments afresh, as the commas passed were inside it.
-                            if (IsFunction(token2))
+                            if (IsFunction(functionToken))
                             {
                                 // Arguments to the right of the cursor are added too, so the hint
                                 // knows how many follow; the list is sorted afterwards because the
@@ -117,7 +108,7 @@ namespace DaxscillaEditor.Features.Calltips
 
                                 parameterTokens.Sort((t1, t2) => t1.StartIndex.CompareTo(t2.StartIndex));
 
-                                return GetCalltipInfo(new CalltipRequest(tokens, token2, parameterTokens, paramIndex));
+                                return GetCalltipInfo(new CalltipRequest(tokens, functionToken, parameterTokens, paramIndex));
                             }
 
                             paramIndex = 0;
@@ -141,8 +132,6 @@ namespace DaxscillaEditor.Features.Calltips
         /// </summary>
         static void AddParamsOnRight(int tokenIndex, int nestLevel, IReadOnlyList<IToken> tokens, ref List<IToken> parameterTokens)
         {
-            var commaCount = 0;
-
             for (var i = tokenIndex; i < tokens.Count; i++)
             {
                 var tk = tokens[i];
@@ -152,12 +141,9 @@ namespace DaxscillaEditor.Features.Calltips
                     case 404:
                         if (nestLevel == 0)
                         {
-                            // A comma that is the final token has no next token to add, but still
-                            // counts.
+                            // A comma that is the final token has no next token to add.
                             if (i < tokens.Count - 1)
                                 parameterTokens.Add(GetNext(tokens[i], tokens));
-
-                            commaCount++;
                         }
                         break;
 
@@ -260,21 +246,21 @@ namespace DaxscillaEditor.Features.Calltips
 
                 // Highlight ranges are offsets into the syntax strings below: the name, then
                 // "Table" or "Column1" starting after the name and " ( ".
-                var ti0 = (0, function.Name.Length - 1);
-                var ti1 = (function.Name.Length + 3, function.Name.Length + 7);
-                var ti2 = (function.Name.Length + 3, function.Name.Length + 9);
+                var nameRange = (0, function.Name.Length - 1);
+                var tableRange = (function.Name.Length + 3, function.Name.Length + 7);
+                var columnRange = (function.Name.Length + 3, function.Name.Length + 9);
 
                 var info = new CalltipInfo(function, $"{function.Name} ( Table )", request.CurrentParamIndex,
                     request.CurrentParamIndex == -1 ? function.Description : function.Parameters[0].Description,
-                    request.CurrentParamIndex == -1 ? ti0 : ti1);
+                    request.CurrentParamIndex == -1 ? nameRange : tableRange);
 
                 info.AddAlternative($"{function.Name} ( Column1 , [Column2] , ... )",
-                    request.CurrentParamIndex == -1 ? ti0 : ti2,
+                    request.CurrentParamIndex == -1 ? nameRange : columnRange,
                     request.CurrentParamIndex == -1 ? function.Description : function.Parameters[0].Description);
 
                 if (canBeEmpty)
                 {
-                    info.AddAlternative($"{function.Name} ( )", ti0, new ParameterMetadata
+                    info.AddAlternative($"{function.Name} ( )", nameRange, new ParameterMetadata
                     {
                         Description = function.Token == 16 ?
                             "Removes all filters from the filter context, restoring the last shadow filter context." : 
@@ -311,24 +297,24 @@ namespace DaxscillaEditor.Features.Calltips
 
             // The token type tested here marks the start of a named argument; once one appears,
             // later arguments belong to the named group.
-            var isCurrentComma = request.ParameterTokens[request.CurrentParamIndex].Type == 396;
-            var firstCommaParamIndex = request.ParameterTokens.FirstIndexOf(t => t.Type == 396);
+            var isCurrentName = request.ParameterTokens[request.CurrentParamIndex].Type == 396;
+            var firstNameParamIndex = request.ParameterTokens.FirstIndexOf(t => t.Type == 396);
 
             CalltipInfo info;
 
-            if (isCurrentComma || (firstCommaParamIndex >= 0 && firstCommaParamIndex < request.CurrentParamIndex))
+            if (isCurrentName || (firstNameParamIndex >= 0 && firstNameParamIndex < request.CurrentParamIndex))
             {
-                info = GetCalltipUsingParameterGroups(function, 2, request.CurrentParamIndex, firstCommaParamIndex, 
-                    firstCommaParamIndex == 1 ? new[] { 1 } : null);
+                info = GetCalltipUsingParameterGroups(function, 2, request.CurrentParamIndex, firstNameParamIndex, 
+                    firstNameParamIndex == 1 ? new[] { 1 } : null);
             }
             else
             {
                 info = GetCalltipUsingParameterGroups(function, 1, request.CurrentParamIndex, 1);
 
-                if (isCurrentComma || request.RemainingParams == 0)
+                if (isCurrentName || request.RemainingParams == 0)
                 {
                     info.AddAlternativeUsingParameterGroups(2, request.CurrentParamIndex,
-                        request.CurrentParamIndex, request.CurrentParamIndex == 1 ? new[] { 1 } : null, isCurrentComma);
+                        request.CurrentParamIndex, request.CurrentParamIndex == 1 ? new[] { 1 } : null, isCurrentName);
                 }
             }
 
@@ -358,65 +344,65 @@ namespace DaxscillaEditor.Features.Calltips
             if (firstGroupParamIndex == -1)
                 firstGroupParamIndex = int.MaxValue;
 
-            var firstParamIndex = request.ParameterTokens.FirstIndexOf(t => 
+            var firstNameParamIndex = request.ParameterTokens.FirstIndexOf(t => 
                 t.Type == 396);
 
-            if (firstParamIndex == -1)
-                firstParamIndex = int.MaxValue;
+            if (firstNameParamIndex == -1)
+                firstNameParamIndex = int.MaxValue;
 
             var currentParamIndex = request.CurrentParamIndex;
 
             // Group columns
-            if (currentParamIndex < firstGroupParamIndex && currentParamIndex < firstParamIndex)
+            if (currentParamIndex < firstGroupParamIndex && currentParamIndex < firstNameParamIndex)
             {
-                var info1 = GetCalltipUsingParameterGroups(function, 0, currentParamIndex, 0);
+                var info = GetCalltipUsingParameterGroups(function, 0, currentParamIndex, 0);
 
                 // If there are more parameters definetly this is correct signature
                 if (request.RemainingParams > 0)
-                    return info1;
+                    return info;
 
-                info1.AddAlternativeUsingParameterGroups(1, currentParamIndex, currentParamIndex);
-                info1.AddAlternativeUsingParameterGroups(2, currentParamIndex, currentParamIndex, new[] { 1 });
+                info.AddAlternativeUsingParameterGroups(1, currentParamIndex, currentParamIndex);
+                info.AddAlternativeUsingParameterGroups(2, currentParamIndex, currentParamIndex, new[] { 1 });
 
-                return info1;
+                return info;
             }
 
             // Group parameters without name
-            else if (currentParamIndex >= firstGroupParamIndex && currentParamIndex < firstParamIndex)
+            else if (currentParamIndex >= firstGroupParamIndex && currentParamIndex < firstNameParamIndex)
             {
-                var info1 = GetCalltipUsingParameterGroups(function, 1, currentParamIndex, firstGroupParamIndex);
+                var info = GetCalltipUsingParameterGroups(function, 1, currentParamIndex, firstGroupParamIndex);
 
                 if (request.RemainingParams > 0)
-                    return info1;
+                    return info;
 
-                info1.AddAlternativeUsingParameterGroups(2, currentParamIndex, currentParamIndex);
+                info.AddAlternativeUsingParameterGroups(2, currentParamIndex, currentParamIndex);
 
                 // The first non-column argument may still turn out to be a column, so the column
                 // form is offered as well.
                 if (currentParamIndex == firstGroupParamIndex)
-                    info1.AddAlternativeUsingParameterGroups(0, currentParamIndex);
+                    info.AddAlternativeUsingParameterGroups(0, currentParamIndex);
 
-                return info1;
+                return info;
             }
 
             // Parameters with name
-            else if (currentParamIndex >= firstParamIndex)
+            else if (currentParamIndex >= firstNameParamIndex)
             {
-                var info2 = GetCalltipUsingParameterGroups(function, 2, currentParamIndex, firstParamIndex, 
-                    firstGroupParamIndex > firstParamIndex 
+                var info = GetCalltipUsingParameterGroups(function, 2, currentParamIndex, firstNameParamIndex, 
+                    firstGroupParamIndex > firstNameParamIndex 
                         ? new[] { 1 } 
-                        : firstParamIndex == 0 
+                        : firstNameParamIndex == 0 
                             ? new[] { 0, 1 } 
                             : null);
 
                 // If there are more parameters definetly this is correct signature
                 if (request.RemainingParams > 0)
-                    return info2;
+                    return info;
 
-                if (currentParamIndex == firstParamIndex)
-                    info2.AddAlternativeUsingParameterGroups(1, currentParamIndex, firstParamIndex);
+                if (currentParamIndex == firstNameParamIndex)
+                    info.AddAlternativeUsingParameterGroups(1, currentParamIndex, firstNameParamIndex);
 
-                return info2;
+                return info;
             }
 
             return null;
@@ -539,24 +525,24 @@ namespace DaxscillaEditor.Features.Calltips
 
         static CalltipInfo GetCalltipInfoInternal(CalltipRequest request)
         {
-            var function = request.FunctionToken.Type;
+            var functionType = request.FunctionToken.Type;
             var paramIndex = request.CurrentParamIndex;
             var remainingParams = request.RemainingParams;
 
             // Functions without metadata get no hint.
-            if (!DaxMetadata.Functions.TryGetValue(function, out var f))
+            if (!DaxMetadata.Functions.TryGetValue(functionType, out var function))
                 return null;
 
-            switch (function)
+            switch (functionType)
             {
                 case 69:
-                    return GetDataTableCalltip(f, request);
+                    return GetDataTableCalltip(function, request);
 
                 case 40:
                 case 185:
                 case 271:
                 {
-                    var info = GetSimpleCalltip(f, paramIndex);
+                    var info = GetSimpleCalltip(function, paramIndex);
 
                     // This functions can end with whitespace without actual param
                     if (paramIndex == 2 && remainingParams == 0)
@@ -566,24 +552,24 @@ namespace DaxscillaEditor.Features.Calltips
                 }
                 case 116:
                 case 252:
-                    return GetSummarizeGroupByCalltip(f, request);
+                    return GetSummarizeGroupByCalltip(function, request);
 
                 case 253:
-                    return GetSummarizeColumnsGroupByCalltip(f, request);
+                    return GetSummarizeColumnsGroupByCalltip(function, request);
 
                 case 12:
                 case 15:
                 case 16:
                 case 216:
-                    return GetAllCalltip(f, request);
+                    return GetAllCalltip(function, request);
 
                 default:
                 {
                     // Functions without repeating arguments always use the plain signature.
-                    if (!f.HasRepeatableParameters)
-                        return GetSimpleCalltip(f, paramIndex);
+                    if (!function.HasRepeatableParameters)
+                        return GetSimpleCalltip(function, paramIndex);
 
-                    switch (function)
+                    switch (functionType)
                     {
                         case 14:
                         case 29:
@@ -597,7 +583,7 @@ namespace DaxscillaEditor.Features.Calltips
                         case 222:
                         case 272:
                         case 278:
-                            return GetCalltipTailRepeatable(f, paramIndex);
+                            return GetCalltipTailRepeatable(function, paramIndex);
 
                         case 10:
                         case 49:
@@ -605,14 +591,14 @@ namespace DaxscillaEditor.Features.Calltips
                         case 227:
                         case 232:
                         case 255:
-                            return GetCalltipDoubleTailRepeatable(f, paramIndex, remainingParams);
+                            return GetCalltipDoubleTailRepeatable(function, paramIndex, remainingParams);
 
                         case 126:
                         case 139:
-                            return GetCalltipIsOnOrAfter(f, request);
+                            return GetCalltipIsOnOrAfter(function, request);
 
                         case 46:
-                            return GetCalltipConcatenatex(f, request);
+                            return GetCalltipConcatenatex(function, request);
 
                         // A function with repeating arguments that is not listed here gets no
                         // hint.
@@ -725,8 +711,8 @@ namespace DaxscillaEditor.Features.Calltips
             var firstRepeatableIndex = parameters.TakeWhile(p => !p.Optional && !p.Repeatable).Count();
             // Counts trailing optional, non-repeating arguments; the checks below allow at most
             // one.
-            var repeatableGroupCount = parameters.Reverse().TakeWhile(p => p.Optional && !p.Repeatable).Count();
-            var doubleLastParamMode = repeatableGroupCount == 1;
+            var optionalTailCount = parameters.Reverse().TakeWhile(p => p.Optional && !p.Repeatable).Count();
+            var doubleLastParamMode = optionalTailCount == 1;
             // Each repetition consumes two arguments, so index 5 with two leading arguments lies
             // in repetition 1, at the first argument of the pair.
             var highlightedRepeatableGroup = highlightParamIndex >= firstRepeatableIndex
@@ -738,7 +724,7 @@ namespace DaxscillaEditor.Features.Calltips
 
             // The layout must be fixed arguments, exactly one repeating pair, then at most one
             // optional tail argument; anything else is rejected rather than drawn wrongly.
-            if (parameterCount != firstRepeatableIndex + 2 + repeatableGroupCount)
+            if (parameterCount != firstRepeatableIndex + 2 + optionalTailCount)
                 throw new NotSupportedException();
 
             if (!parameters[firstRepeatableIndex].Repeatable)
@@ -750,7 +736,7 @@ namespace DaxscillaEditor.Features.Calltips
             if (parameters[firstRepeatableIndex].Optional != parameters[firstRepeatableIndex + 1].Optional)
                 throw new NotSupportedException();
 
-            if (repeatableGroupCount > 1)
+            if (optionalTailCount > 1)
                 throw new NotSupportedException();
 
             if (doubleLastParamMode && !parameters[firstRepeatableIndex + 2].Optional)
