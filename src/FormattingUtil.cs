@@ -199,9 +199,6 @@ namespace DaxscillaEditor
             {
                 case LEFT_BRACE: return RIGHT_BRACE;
                 case RIGHT_BRACE: return LEFT_BRACE;
-            }
-            switch (braceType)
-            {
                 case LEFT_PAREN: return RIGHT_PAREN;
                 case RIGHT_PAREN: return LEFT_PAREN;
             }
@@ -533,12 +530,12 @@ namespace DaxscillaEditor
                     }
                     else if (prev.Type == ASSIGNMENT)
                     {
-                        var prev2 = DaxParserHelper.GetPrev( prev, tokens );
-                        var prev3 = DaxParserHelper.GetPrev( prev2, tokens );
+                        var variableName = DaxParserHelper.GetPrev( prev, tokens );
+                        var varKeyword = DaxParserHelper.GetPrev( variableName, tokens );
 
-                        if (prev2.Type == STANDALONE_IDENTIFIER && prev3.Type == VAR)
+                        if (variableName.Type == STANDALONE_IDENTIFIER && varKeyword.Type == VAR)
                         {
-                            var newIndent = editor.GetIndent( prev2.Line ) + formattingOptions.IndentWidth;
+                            var newIndent = editor.GetIndent( variableName.Line ) + formattingOptions.IndentWidth;
 
                             line = editor.GetLine( lineNumber );
                             editor.SetIndent( lineNumber, newIndent, formattingOptions );
@@ -617,27 +614,27 @@ namespace DaxscillaEditor
             {
                 if (added == '[' || added == '\'' || added == ' ' || added == '\t' || added == '\n' || added == ')' || DaxParserHelper.IsOperator( cursorToken ) || cursorToken.Type == COMMA)
                 {
-                    var table = added == '\'' && cursorToken.Type == ESCAPED_IDENTIFIER ? cursorToken : prevToken;
-                    var tableIdentifier = editor.Model.Tables.Find( table.Text );
+                    var nameToken = added == '\'' && cursorToken.Type == ESCAPED_IDENTIFIER ? cursorToken : prevToken;
+                    var modelTable = editor.Model.Tables.Find( nameToken.Text );
 
-                    if (DaxParserHelper.IsMaybeTableRef( table ) && tableIdentifier != null)
+                    if (DaxParserHelper.IsMaybeTableRef( nameToken ) && modelTable != null)
                     {
                         // A keyword that also names a table is left alone inside TREATAS, CONVERT
                         // or CAST, where it reads as a data type.
                         if (!DaxParserHelper.IsKeyword( prevToken ) || !CurrentFunctionExpectsDataType( prevToken, orgTokens ))
                         {
-                            var replaceTable = table.Type == ESCAPED_IDENTIFIER ? GetTableRef( tableIdentifier.Name, true ) : tableIdentifier.GetRef( formattingOptions );
+                            var replaceTable = nameToken.Type == ESCAPED_IDENTIFIER ? GetTableRef( modelTable.Name, true ) : modelTable.GetRef( formattingOptions );
 
                             editor.ReplaceRange(
-                                table.StartIndex,
-                                table.StopIndex + 1,
+                                nameToken.StartIndex,
+                                nameToken.StopIndex + 1,
                                 replaceTable );
 
                             return;
                         }
                     }
 
-                    if (added == '[' || added == '\'' || table.Type != STANDALONE_IDENTIFIER)
+                    if (added == '[' || added == '\'' || nameToken.Type != STANDALONE_IDENTIFIER)
                     {
                         return;
                     }
@@ -649,8 +646,8 @@ namespace DaxscillaEditor
                         if (orgTokens[i].Type == STANDALONE_IDENTIFIER && DaxParserHelper.GetPrevNonWhitespace( orgTokens, i ).Type == VAR && DaxObjectNameComparison.EqualsI( orgTokens[i].Text, prevToken.Text ))
                         {
                             editor.ReplaceRange(
-                                table.StartIndex,
-                                table.StopIndex + 1,
+                                nameToken.StartIndex,
+                                nameToken.StopIndex + 1,
                                 orgTokens[i].Text );
 
                             return;
@@ -667,12 +664,12 @@ namespace DaxscillaEditor
                 {
                     if (DaxParserHelper.IsMaybeTableRef( prevToken ))
                     {
-                        var tableIdentifier = editor.Model.Tables.Find( prevToken.Text );
+                        var modelTable = editor.Model.Tables.Find( prevToken.Text );
 
-                        if (tableIdentifier != null)
+                        if (modelTable != null)
                         {
-                            var replaceTable = prevToken.Type == ESCAPED_IDENTIFIER ? GetTableRef( tableIdentifier.Name, true ) : tableIdentifier.GetRef( formattingOptions );
-                            var col = tableIdentifier.Columns.Find( cursorToken.Text );
+                            var replaceTable = prevToken.Type == ESCAPED_IDENTIFIER ? GetTableRef( modelTable.Name, true ) : modelTable.GetRef( formattingOptions );
+                            var col = modelTable.Columns.Find( cursorToken.Text );
 
                             if (col != null)
                             {
@@ -690,7 +687,7 @@ namespace DaxscillaEditor
                             {
                                 // A measure found through a table prefix has that prefix dropped
                                 // when FixQualifiers is on.
-                                var measure = tableIdentifier.Measures.Find( cursorToken.Text );
+                                var measure = modelTable.Measures.Find( cursorToken.Text );
 
                                 if (measure != null)
                                 {
@@ -721,29 +718,29 @@ namespace DaxscillaEditor
                     {
                         // An unqualified column of the edited calculated column's or measure's own
                         // table gets a table prefix when FixQualifiers is on.
-                        Table tableName;
+                        Table ownerTable;
                         var calculatedColumn = editor.Object?.TomObject as CalculatedColumn;
 
                         if (calculatedColumn != null && calculatedColumn.Table.Columns.ContainsName( cursorToken.Text ))
                         {
-                            tableName = calculatedColumn.Table;
+                            ownerTable = calculatedColumn.Table;
                         }
                         else
                         {
                             var ownerMeasure = editor.Object?.TomObject as Measure;
-                            tableName = ownerMeasure != null && ownerMeasure.Table.Columns.ContainsName( cursorToken.Text ) ? ownerMeasure.Table : null;
+                            ownerTable = ownerMeasure != null && ownerMeasure.Table.Columns.ContainsName( cursorToken.Text ) ? ownerMeasure.Table : null;
                         }
 
-                        if (tableName != null)
+                        if (ownerTable != null)
                         {
-                            var col = tableName.Columns[cursorToken.Text];
+                            var col = ownerTable.Columns[cursorToken.Text];
 
                             if (autoFormatSettings.CorrectObjectCasing)
                             {
                                 editor.ReplaceRange(
                                     cursorToken.StartIndex,
                                     cursorToken.StopIndex + 1,
-                                    ( autoFormatSettings.FixQualifiers ? tableName.GetRef( formattingOptions ) : "" ) + "[" + col.Name + "]" );
+                                    ( autoFormatSettings.FixQualifiers ? ownerTable.GetRef( formattingOptions ) : "" ) + "[" + col.Name + "]" );
 
                                 return;
                             }
@@ -753,7 +750,7 @@ namespace DaxscillaEditor
                                 editor.ReplaceRange(
                                     cursorToken.StartIndex,
                                     cursorToken.StartIndex,
-                                    tableName.GetRef( formattingOptions ) );
+                                    ownerTable.GetRef( formattingOptions ) );
 
                                 return;
                             }
