@@ -574,15 +574,15 @@ namespace DaxscillaEditor.Features.AutoComplete
 				// Looks two tokens back. For example, a 399 token preceded by 361 before this
 				// opener makes it a variable-style definition that accepts an expression, table or
 				// column.
-				var two = DaxParserHelper.GetPrev(openerToken, this.tokens);
-				if (two.Type == 399 && DaxParserHelper.GetPrev(two, this.tokens).Type == 361)
+				var nameToken = DaxParserHelper.GetPrev(openerToken, this.tokens);
+				if (nameToken.Type == 399 && DaxParserHelper.GetPrev(nameToken, this.tokens).Type == 361)
 				{
 					return ParamType.ExpressionWithTableOrColumn;
 				}
 
-				if (two.Type == 399 || two.Type == 397)
+				if (nameToken.Type == 399 || nameToken.Type == 397)
 				{
-					if (DaxParserHelper.GetPrev(two, this.tokens).Type == 353)
+					if (DaxParserHelper.GetPrev(nameToken, this.tokens).Type == 353)
 						return ParamType.Table;
 				}
 			}
@@ -822,7 +822,7 @@ namespace DaxscillaEditor.Features.AutoComplete
 					var columns = table != null
 						? GetExpandedTableColumns(new List<Table>() { table })
 									.Select(c => new DaxColumn(c))
-						: (IEnumerable<DaxColumn>)GetColumnsForTable(tableName);
+						: GetColumnsForTable(tableName);
 					var allColumns = columns.Where(c => !priorColumns.Contains(c));
 					return GetACItemsForColumns(allColumns.Where(c => c.TableName == tableName), priority)
 						.Concat(GetACItemsForColumns(allColumns.Where(c => c.TableName != tableName), priority + 15));
@@ -890,22 +890,22 @@ namespace DaxscillaEditor.Features.AutoComplete
 			// walk then collects every table reachable through to-tables. The HashSet.Add check
 			// stops cycles and repeated visits. For example, Sales to Product to Category yields
 			// all three tables.
-			var m2mRel = lineageTables.First().Model.Relationships.OfType<SingleColumnRelationship>().Where(r => r.IsActive).GroupBy(r => r.FromTable).ToDictionary(r => (Table)r.Key, r => r.ToList());
+			var relationshipsFrom = lineageTables.First().Model.Relationships.OfType<SingleColumnRelationship>().Where(r => r.IsActive).GroupBy(r => r.FromTable).ToDictionary(r => r.Key, r => r.ToList());
 			// SQLBI recursive table approach as we need all 'lineage /metadata' tables that we can use
 			var expanded = new HashSet<Table>();
-			var queue = new Stack<Table>();
+			var toVisit = new Stack<Table>();
 			foreach (var table in lineageTables)
 			{
-				queue.Push(table);
+				toVisit.Push(table);
 			}
-			while (queue.Count > 0)
+			while (toVisit.Count > 0)
 			{
-				var table = queue.Pop();
-				if (expanded.Add(table) && m2mRel.TryGetValue(table, out var rs))
+				var table = toVisit.Pop();
+				if (expanded.Add(table) && relationshipsFrom.TryGetValue(table, out var rs))
 				{
 					foreach (var r in rs)
 					{
-						queue.Push(r.ToTable);
+						toVisit.Push(r.ToTable);
 					}
 				}
 			}
@@ -913,19 +913,19 @@ namespace DaxscillaEditor.Features.AutoComplete
 		}
 		private IEnumerable<Table> GetExpandedTables(Table table)
 		{
-			var m2mRel = table.Model.Relationships.OfType<SingleColumnRelationship>().Where(r => r.IsActive).GroupBy(r => r.FromTable).ToDictionary(r => (Table)r.Key, r => r.ToList());
+			var relationshipsFrom = table.Model.Relationships.OfType<SingleColumnRelationship>().Where(r => r.IsActive).GroupBy(r => r.FromTable).ToDictionary(r => r.Key, r => r.ToList());
 			// SQLBI recursive table approach as we need all 'lineage /metadata' tables that we can use
 			var expanded = new HashSet<Table>();
-			var queue = new Stack<Table>();
-			queue.Push(table);
-			while (queue.Count > 0)
+			var toVisit = new Stack<Table>();
+			toVisit.Push(table);
+			while (toVisit.Count > 0)
 			{
-				table = queue.Pop();
-				if (expanded.Add(table) && m2mRel.TryGetValue(table, out var rs))
+				table = toVisit.Pop();
+				if (expanded.Add(table) && relationshipsFrom.TryGetValue(table, out var rs))
 				{
 					foreach (var r in rs)
 					{
-						queue.Push(r.ToTable);
+						toVisit.Push(r.ToTable);
 					}
 				}
 			}
